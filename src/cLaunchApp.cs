@@ -1,0 +1,31 @@
+using System;
+
+namespace CallInst
+{
+    public class cLaunchApp
+    {
+        public string AppName;
+        public string Param;
+        public bool ParsingPathName(string Origin)
+        {
+            // A leading backslash is added so concatenating with the current directory yields a
+            // separator; an empty Origin also gets one.
+            if (Origin.IndexOf('\\') != 0)
+            {
+                Origin = '\\' + Origin;
+            }
+
+            // Resolved against the current directory, which Main sets to the executable's folder
+            // before parsing.
+            AppName = System.IO.Directory.GetCurrentDirectory() + Origin;
+            if (!System.IO.File.Exists(AppName))
+            {
+
+                Console.WriteLine("Please check parameter /app. The corrected path name is {0}", AppName);
+                Console.WriteLine("Application {0} cannot be found!", AppName);
+                return false;
+            }
+            return true;
+        }
+    }
+}
