@@ -10,7 +10,8 @@ namespace CallInst
         {
             // Fixed log path; every step appends here, so earlier runs accumulate in the same
             // file.
-            string TmpFolder = "c:\\system.sav\\logs\\callinst.log";
+            string SavFolder = OperatingSystem.IsWindows() ? "c:\\system.sav" : "/system.sav";
+            string TmpFolder = Path.Combine(SavFolder, "logs", "callinst.log");
             string TmpDir;
             bool bTimeLog = true;
             bool viewlog_flg = false;
@@ -37,7 +38,7 @@ namespace CallInst
             //Check Current Folder
             string currWorkingDir = Process.GetCurrentProcess().MainModule.FileName;
 
-            DirectoryInfo d = new DirectoryInfo("c:\\system.sav");
+            DirectoryInfo d = new DirectoryInfo(SavFolder);
             if (!d.Exists)
             {
                 d.Create();
@@ -264,9 +265,9 @@ namespace CallInst
         /// </summary>
         static public bool ParsingFullPathName(string Origin)
         {
-            if (Origin.IndexOf('\\') != 0)
+            if (Origin.IndexOf(System.IO.Path.DirectorySeparatorChar) != 0)
             {
-                Origin = '\\' + Origin;
+                Origin = System.IO.Path.DirectorySeparatorChar + Origin;
             }
 
             string path = System.IO.Directory.GetCurrentDirectory() + Origin;

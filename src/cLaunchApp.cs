@@ -8,11 +8,11 @@ namespace CallInst
         public string Param;
         public bool ParsingPathName(string Origin)
         {
-            // A leading backslash is added so concatenating with the current directory yields a
+            // A leading directory separator is added so concatenating with the current directory yields a
             // separator; an empty Origin also gets one.
-            if (Origin.IndexOf('\\') != 0)
+            if (Origin.IndexOf(System.IO.Path.DirectorySeparatorChar) != 0)
             {
-                Origin = '\\' + Origin;
+                Origin = System.IO.Path.DirectorySeparatorChar + Origin;
             }
 
             // Resolved against the current directory, which Main sets to the executable's folder
