@@ -19,12 +19,7 @@ namespace CallInst
 
             if (args.Length == 0)
             {
-                Console.WriteLine("Pleaes enter paramters");
-                Console.WriteLine("Parameters");
-                Console.WriteLine("\t/h   : Detail information Guidence");
-                Console.WriteLine("\t/app : name and parameter of application, parameter is behind and enclosed with double quotes");
-                Console.WriteLine("\t/log : assing full path log file name behind it");
-                Console.WriteLine("\t/viewlog : apply notepad to open log file as finished");
+                ShowUsage();
                 return 1;
             }
 
@@ -76,6 +71,12 @@ namespace CallInst
                             LogAppend(false, TmpFolder, "Get parameter: /f " + CurrFlg);
                         break;
 
+                    case "/log":
+                        TmpFolder = args[++i];
+                        if (bTimeLog)
+                            LogAppend(false, TmpFolder, "Get parameter: /log " + TmpFolder);
+                        break;
+
                     case "/hide":
                         if (bTimeLog)
                             LogAppend(false, TmpFolder, "Get parameter:　/hide");
@@ -89,6 +90,7 @@ namespace CallInst
 
                     case "/h":
                         if (bTimeLog) LogAppend(false, TmpFolder, "Get parameter:　/h");
+                        ShowUsage();
 
                         break;
                     //-----------------------------
@@ -181,7 +183,7 @@ namespace CallInst
                         break;
 
                     default:
-                        // Unknown flags, including /log, swallow the next argument as their value.
+                        // Unknown flags swallow the next argument as their value.
                         i++;
                         break;
                 }
@@ -257,6 +259,16 @@ namespace CallInst
 
             // Returns 0 regardless of the launched apps' exit codes.
             return 0;
+        }
+
+        static public void ShowUsage()
+        {
+            Console.WriteLine("Pleaes enter paramters");
+            Console.WriteLine("Parameters");
+            Console.WriteLine("\t/h   : Detail information Guidence");
+            Console.WriteLine("\t/app : name and parameter of application, parameter is behind and enclosed with double quotes");
+            Console.WriteLine("\t/log : assing full path log file name behind it");
+            Console.WriteLine("\t/viewlog : apply notepad to open log file as finished");
         }
 
         /// <summary>

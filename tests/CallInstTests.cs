@@ -140,5 +140,30 @@ namespace CallInst.Tests
             Assert.Contains("Get parameter:\u3000/hide", r.Log);
             Assert.Equal(new[] { "one.sh " + Apps + " p" }, Trace());
         }
+
+        [Fact]
+        public void Log_WritesRunToOwnFileAndOpensIt()
+        {
+            Script("one.sh", 4);
+            string own = Path.Combine(Bin, "own.log");
+            File.Delete(own);
+            var r = Run("/log", own, "/app", "apps/one.sh", "p", "/viewlog");
+            string text = File.ReadAllText(own);
+            Assert.Equal(0, r.Code);
+            Assert.Contains("Get parameter: /log " + own, text);
+            Assert.Contains("Return Code: 4", text);
+            Assert.DoesNotContain("Return Code", r.Log);
+            Assert.Contains("Get parameter: /log " + own, r.Output);
+        }
+
+        [Fact]
+        public void H_PrintsGuidanceAndAppsStillRun()
+        {
+            Script("one.sh", 0);
+            var r = Run("/h", "/app", "apps/one.sh", "q");
+            Assert.Equal(0, r.Code);
+            Assert.Contains("\t/log : assing full path log file name behind it", r.Output);
+            Assert.Equal(new[] { "one.sh " + Apps + " q" }, Trace());
+        }
     }
 }
