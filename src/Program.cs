@@ -115,8 +115,7 @@ namespace CallInst
                         {
                             if (bTimeLog)
                             {
-                                // Logs the argument index i, not the app count.
-                                LogAppend(false, TmpFolder, "Exceed Max. App Launch Number = " + i);
+                                LogAppend(false, TmpFolder, "Exceed Max. App Launch Number = " + AppCount);
                                 OpenLog(TmpFolder);
                             }
                             return 1;
@@ -221,13 +220,12 @@ namespace CallInst
                 // 隱藏視窗
                 if (bHideApp)
                 {
-                    cmd.StartInfo.CreateNoWindow = false;
+                    cmd.StartInfo.CreateNoWindow = true;
                 }
                 //App Start.
                 if (bTimeLog)
                 {
-                    // Name and parameter are joined without a space in this log line only.
-                    LogAppend(true, TmpFolder, "Executing App(" + i + "): " + AppCollect[i].AppName + AppCollect[i].Param);
+                    LogAppend(true, TmpFolder, "Executing App(" + i + "): " + AppCollect[i].AppName + " " + AppCollect[i].Param);
                 }
                 cmd.Start();
                 // Blocks until the app exits, so apps run strictly one after another and ExitCode
@@ -302,9 +300,7 @@ namespace CallInst
 
             if (bTime)
             {
-                // The argument is already a string, so the date format in the placeholder has no
-                // effect and the current culture's format is used.
-                sw.WriteLine("{0:MM/dd/yy H:mm:ss}\t: {1}", DateTime.Now.ToString(), logMessage);
+                sw.WriteLine("{0:MM/dd/yy H:mm:ss}\t: {1}", DateTime.Now, logMessage);
                 sw.WriteLine("");
             }
             else

@@ -69,8 +69,8 @@ namespace CallInst.Tests
             Assert.Equal(new[] { "one.sh " + Apps + " a b", "sub/two.sh " + Path.Combine(Apps, "sub") + " " }, Trace());
             Assert.Contains("File Check Exist: " + Path.Combine(Apps, "one.sh"), r.Log);
             Assert.Contains("Retrive /app full param: " + Path.Combine(Apps, "sub/two.sh") + " ", r.Log);
-            Assert.Contains("Executing App(0): ", r.Log);
-            Assert.Contains("Return Code: 3", r.Log);
+            Assert.Contains("Executing App(0): " + Path.Combine(Apps, "one.sh") + " a b", r.Log);
+            Assert.Matches(@"\n\d\d/\d\d/\d\d \d{1,2}:\d\d:\d\d\t: Return Code: 3\n", r.Log);
             Assert.Contains("Return Code: 5", r.Log);
         }
 
@@ -115,7 +115,7 @@ namespace CallInst.Tests
             Script("one.sh", 0);
             var r = Run(Enumerable.Range(0, 33).SelectMany(n => new[] { "/app", "apps/one.sh" }).ToArray());
             Assert.Equal(1, r.Code);
-            Assert.Contains("Exceed Max. App Launch Number", r.Log);
+            Assert.Contains("Exceed Max. App Launch Number = 32", r.Log);
             Assert.Contains("Exceed Max. App Launch Number", r.Output);
             Assert.Empty(Trace());
         }
