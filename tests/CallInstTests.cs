@@ -36,6 +36,7 @@ namespace CallInst.Tests
         // notepad.exe stand-in prints) and what the run added to the fixed log.
         static (int Code, string Output, string Log) Run(params string[] args)
         {
+            Directory.CreateDirectory(Apps);
             File.Delete(Path.Combine(Apps, "trace.txt"));
             long start = File.Exists(FixedLog) ? new FileInfo(FixedLog).Length : 0;
             var info = new ProcessStartInfo(Path.Combine(Bin, "CallInst")) { RedirectStandardOutput = true };
