@@ -64,15 +64,15 @@ namespace CallInst
                         viewlog_flg = true;
                         break;
                     case "/f":
-                        // Consumes the next argument as the /f value; /f given last throws
-                        // IndexOutOfRangeException.
-                        CurrFlg = args[++i];
+                        // Consumes the next argument as the /f value; /f given last has an empty value.
+                        CurrFlg = i + 1 < args.Length ? args[++i] : "";
                         if (bTimeLog)
                             LogAppend(false, TmpFolder, "Get parameter: /f " + CurrFlg);
                         break;
 
                     case "/log":
-                        TmpFolder = args[++i];
+                        if (i + 1 < args.Length)
+                            TmpFolder = args[++i];
                         if (bTimeLog)
                             LogAppend(false, TmpFolder, "Get parameter: /log " + TmpFolder);
                         break;
@@ -275,12 +275,13 @@ namespace CallInst
         /// </summary>
         static public bool ParsingFullPathName(string Origin)
         {
-            if (Origin.IndexOf(System.IO.Path.DirectorySeparatorChar) != 0)
+            bool bFullPath = System.IO.Path.IsPathFullyQualified(Origin);
+            if (!bFullPath && Origin.IndexOf(System.IO.Path.DirectorySeparatorChar) != 0)
             {
                 Origin = System.IO.Path.DirectorySeparatorChar + Origin;
             }
 
-            string path = System.IO.Directory.GetCurrentDirectory() + Origin;
+            string path = bFullPath ? Origin : System.IO.Directory.GetCurrentDirectory() + Origin;
             if (!System.IO.File.Exists(path))
             {
                 return false;

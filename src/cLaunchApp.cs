@@ -8,16 +8,17 @@ namespace CallInst
         public string Param;
         public bool ParsingPathName(string Origin)
         {
-            // A leading directory separator is added so concatenating with the current directory yields a
-            // separator; an empty Origin also gets one.
-            if (Origin.IndexOf(System.IO.Path.DirectorySeparatorChar) != 0)
+            // A fully qualified name is used as given. Otherwise a leading directory separator is added
+            // so concatenating with the current directory yields a separator; an empty Origin also gets one.
+            bool bFullPath = System.IO.Path.IsPathFullyQualified(Origin);
+            if (!bFullPath && Origin.IndexOf(System.IO.Path.DirectorySeparatorChar) != 0)
             {
                 Origin = System.IO.Path.DirectorySeparatorChar + Origin;
             }
 
             // Resolved against the current directory, which Main sets to the executable's folder
             // before parsing.
-            AppName = System.IO.Directory.GetCurrentDirectory() + Origin;
+            AppName = bFullPath ? Origin : System.IO.Directory.GetCurrentDirectory() + Origin;
             if (!System.IO.File.Exists(AppName))
             {
 

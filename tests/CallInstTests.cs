@@ -65,9 +65,9 @@ namespace CallInst.Tests
         {
             Script("one.sh", 3);
             Script("sub/two.sh", 5);
-            var r = Run("/app", "apps/one.sh", "a b", "/app", "apps/sub/two.sh");
+            var r = Run("/app", "apps/one.sh", "a b", "/app", "apps/sub/two.sh", "/app", Path.Combine(Apps, "one.sh"));
             Assert.Equal(0, r.Code);
-            Assert.Equal(new[] { "one.sh " + Apps + " a b", "sub/two.sh " + Path.Combine(Apps, "sub") + " " }, Trace());
+            Assert.Equal(new[] { "one.sh " + Apps + " a b", "sub/two.sh " + Path.Combine(Apps, "sub") + " ", "one.sh " + Apps + " " }, Trace());
             Assert.Contains("File Check Exist: " + Path.Combine(Apps, "one.sh"), r.Log);
             Assert.Contains("Retrive /app full param: " + Path.Combine(Apps, "sub/two.sh") + " ", r.Log);
             Assert.Contains("Executing App(0): " + Path.Combine(Apps, "one.sh") + " a b", r.Log);
