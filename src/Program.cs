@@ -31,7 +31,7 @@ namespace CallInst
 
 
             //Check Current Folder
-            string currWorkingDir = Process.GetCurrentProcess().MainModule.FileName;
+            string currExePath = Process.GetCurrentProcess().MainModule.FileName;
 
             DirectoryInfo d = new DirectoryInfo(SavFolder);
             if (!d.Exists)
@@ -43,11 +43,11 @@ namespace CallInst
 
             if (bTimeLog)
             {
-                LogAppend(false, TmpFolder, "Get Working Directory: " + currWorkingDir);
+                LogAppend(false, TmpFolder, "Get Working Directory: " + currExePath);
             }
 
             //Set CurrentFolder;
-            TmpDir = Path.GetDirectoryName(currWorkingDir);
+            TmpDir = Path.GetDirectoryName(currExePath);
             // Relative /app names are resolved from here, so this must run before argument
             // parsing.
             Directory.SetCurrentDirectory(TmpDir);
