@@ -110,8 +110,8 @@ namespace CallInst
                             return 1;
                         }
 
-                        // Checked before allocating so AppCollect[AppCount] never indexes past 32.
-                        if (AppCount >= 32)
+                        // Checked before allocating so AppCollect[AppCount] never indexes past its end.
+                        if (AppCount >= AppCollect.Length)
                         {
                             if (bTimeLog)
                             {
